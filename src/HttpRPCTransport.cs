@@ -18,7 +18,7 @@ namespace BraroNia.RPC
 
         internal readonly HttpClient InternalClient;
 
-        internal Dictionary<string, string> CustomHeaders
+        internal override Dictionary<string, string> CustomHeaders
         {
             get
             {

@@ -155,8 +155,8 @@ namespace BraroNia.RPC
 
                     case TransportType.Https:
                         {
-                            // The transport gets the same header dictionary object, so Header() on
-                            // the client later adds to it.
+                            // The transport copies the headers into its client's default request
+                            // headers, where Header() on the client later adds too.
                             var t = new HttpRPCTransport("https://" + server + "/", this.proxy)
                                 {
                                     CustomHeaders = this.customHeaders,
@@ -474,7 +474,7 @@ namespace BraroNia.RPC
         public async void Header(string name, string value)
         {
             var t = await transport.ConfigureAwait(false);
-            t.CustomHeaders.Add(name, value);
+            t.CustomHeaders = new Dictionary<string, string>(t.CustomHeaders) { { name, value } };
         }
 
 

@@ -34,7 +34,7 @@ namespace BraroNia.RPC
         public abstract Task<Stream> Call(string path, Stream payload, int timeoutMS = -1);
 		public abstract string GetServerAddress();
 
-        internal Dictionary<String, string> CustomHeaders { get; set; }
+        internal virtual Dictionary<String, string> CustomHeaders { get; set; }
 
 		public async Task<NetPack> CallRpc(NetPack payload)
 		{

@@ -124,6 +124,18 @@ namespace BraroNia.RPC.Tests
         }
 
         [Fact]
+        public async Task HeaderAfterBuildIsSent()
+        {
+            RPCClient client = Lookup("quest").Build();
+            client.WaitTilReady();
+            Assert.Null(await client.CallRpc(Op.Ping, pack => { }));
+
+            client.Header("Session", "late");
+            NetPack reply = await client.CallRpc(Op.Ping, pack => { });
+            Assert.Equal((ushort)Op.Ping, reply.OpCode);
+        }
+
+        [Fact]
         public async Task AsHttpClientReachesTheLookedUpServer()
         {
             HttpClient http = Lookup("quest").Build().AsHttpClient();
