@@ -39,7 +39,14 @@ namespace BraroNia.RPC
             }
         }
 
-        internal X509CertificateCollection ClientCertificates { get; set; }
+        private readonly HttpClientHandler handler = new HttpClientHandler();
+
+        // Handed on to the client's handler, which sends one when the server asks for it.
+        internal X509CertificateCollection ClientCertificates
+        {
+            get { return handler.ClientCertificates; }
+            set { if (value != null) handler.ClientCertificates.AddRange(value); }
+        }
 
         public HttpRPCTransport(string url, System.Net.IWebProxy proxy)
         {
@@ -53,12 +60,12 @@ namespace BraroNia.RPC
 
             if (proxyToUse != null)
             {
-                HttpClientHandler httpClientHandler = new HttpClientHandler();
+                HttpClientHandler httpClientHandler = handler;
                 httpClientHandler.Proxy = proxyToUse;
                 InternalClient = new HttpClient(httpClientHandler);
             }
             else
-                InternalClient = new HttpClient();
+                InternalClient = new HttpClient(handler);
 
             // Throws if the URL is not absolute; call paths are resolved relative to this base.
             InternalClient.BaseAddress = new Uri(serverURL);

@@ -135,6 +135,87 @@ namespace BraroNia.RPC.Tests
             Assert.Equal((ushort)Op.Ping, reply.OpCode);
         }
 
+        static string ClientCertificate()
+        {
+            using RSA key = RSA.Create(2048);
+            CertificateRequest request = new CertificateRequest("CN=player", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            MemoryStream packed = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(packed, CompressionMode.Compress, true))
+                gzip.Write(certificate.Export(X509ContentType.Pfx, "secret"));
+            return Convert.ToBase64String(packed.ToArray());
+        }
+
+        [Fact]
+        public async Task HttpsShiftsThePortAndSendsTheClientCertificate()
+        {
+            RPCClient client = Lookup("quest").WithHttpsTransport().WithClientCertificates(ClientCertificate(), "secret").Build();
+            Assert.Equal("https://127.0.0.1:" + (port + 10000), await client.GetServerAddress());
+            Assert.Equal(Sword, await client.CallRpc<Item, Item>("echo", Sword));
+
+            RPCClient anonymous = Lookup("quest").WithHttpsTransport().Build();
+            await Assert.ThrowsAsync<HttpRequestException>(() => anonymous.CallRpc<Item, Item>("echo", Sword));
+        }
+
+        [Fact]
+        public async Task CallsGoThroughTheGivenOrTheGlobalProxy()
+        {
+            WebProxy standIn = new WebProxy("http://127.0.0.1:" + port);
+            RPCClient client = new RPCClient.Builder().WithServerOverride("unreachable.invalid:1").WithProxy(standIn).Build();
+            Assert.Equal(Sword, await client.CallRpc<Item, Item>("echo", Sword));
+
+            RPCClient.GlobalProxy = standIn;
+            try
+            {
+                client = new RPCClient.Builder().WithServerOverride("unreachable.invalid:1").Build();
+                Assert.Equal(Sword, await client.CallRpc<Item, Item>("echo", Sword));
+            }
+            finally
+            {
+                RPCClient.GlobalProxy = null;
+            }
+        }
+
+        [Fact]
+        public void StrictCertificateCheckRefusesMismatchOutOfDateAndUnpinnedRoots()
+        {
+            RemoteCertificateValidationCallback check = RPCClient.GetStrictBraroniaCertificateValidationCallback();
+            using RSA caKey = RSA.Create(2048), leafKey = RSA.Create(2048);
+            CertificateRequest caRequest = new CertificateRequest("CN=Game CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using X509Certificate2 ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            using X509Certificate2 leaf = new CertificateRequest("CN=game.braronia.com", leafKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddHours(1), new byte[] { 1 });
+            object other = new object();
+
+            X509Chain full = new X509Chain();
+            full.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            full.ChainPolicy.ExtraStore.Add(ca);
+            full.Build(leaf);
+            HttpWebRequest pinned = WebRequest.CreateHttp("https://game.braronia.com/");
+            Assert.True(check(other, leaf, full, SslPolicyErrors.None));
+            Assert.False(check(pinned, leaf, full, SslPolicyErrors.None));
+            Assert.False(check(other, leaf, full, SslPolicyErrors.RemoteCertificateNameMismatch));
+
+            // Without its issuer the chain's one status is PartialChain.
+            X509Chain partial = new X509Chain();
+            partial.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            partial.Build(leaf);
+            Assert.True(check(other, leaf, partial, SslPolicyErrors.RemoteCertificateChainErrors));
+            partial.ChainPolicy.VerificationTime = leaf.NotAfter.AddDays(1);
+            Assert.False(check(other, leaf, partial, SslPolicyErrors.RemoteCertificateChainErrors));
+
+            RPCClient.InstallGlobalStrictBraroniaCertificateValidation();
+            try
+            {
+                Assert.False(ServicePointManager.ServerCertificateValidationCallback(pinned, leaf, full, SslPolicyErrors.None));
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = null;
+            }
+        }
+
         [Fact]
         public async Task AsHttpClientReachesTheLookedUpServer()
         {
