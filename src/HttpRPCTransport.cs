@@ -53,19 +53,14 @@ namespace BraroNia.RPC
             serverURL = url;
             System.Net.IWebProxy proxyToUse = null;
             // A proxy passed in takes precedence over RPCClient.GlobalProxy; with neither, the
-            // client uses a plain handler.
+            // handler keeps its default proxy settings.
             if (proxy != null)
                 proxyToUse = proxy;
             else if (RPCClient.GlobalProxy != null) proxyToUse = RPCClient.GlobalProxy;
 
             if (proxyToUse != null)
-            {
-                HttpClientHandler httpClientHandler = handler;
-                httpClientHandler.Proxy = proxyToUse;
-                InternalClient = new HttpClient(httpClientHandler);
-            }
-            else
-                InternalClient = new HttpClient(handler);
+                handler.Proxy = proxyToUse;
+            InternalClient = new HttpClient(handler);
 
             // Throws if the URL is not absolute; call paths are resolved relative to this base.
             InternalClient.BaseAddress = new Uri(serverURL);

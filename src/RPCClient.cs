@@ -110,15 +110,7 @@ namespace BraroNia.RPC
                 // the password. Bad base64 throws FormatException. Repeated calls add to one
                 // collection.
                 byte[] certData = Convert.FromBase64String(certDataBase64);
-                using (MemoryStream src = new MemoryStream(certData))
-                using (MemoryStream dst = new MemoryStream())
-                {
-                    using (GZipStream gz = new GZipStream(src, CompressionMode.Decompress))
-                    {
-                        gz.CopyTo(dst);
-                    }
-                    certData = dst.ToArray();
-                }
+                certData = ZipHelper.Decompress(certData, 0, certData.Length);
 
                 this.clientCertificates.Add(new X509Certificate2(certData, password));
                 return this;
