@@ -273,10 +273,11 @@ namespace BraroNia.RPC
         }
 
         /// <summary>
-        /// A chain with no policy errors passes. A chain with only chain errors passes when its
-        /// single status is PartialChain and every element is inside its validity window. The
-        /// listed expired root passes whatever its dates. Any other error, such as a name mismatch,
-        /// rejects the connection.
+        /// A chain with no policy errors passes. A chain with only chain errors passes when the
+        /// sender is an HttpWebRequest for the pinned domain, whose pin check then stands in for
+        /// the missing root, its single status is PartialChain and every element is inside its
+        /// validity window. The listed expired root passes whatever its dates. Any other error,
+        /// such as a name mismatch, rejects the connection.
         /// </summary>
         private static bool IsCertificateChainTrusted(SslPolicyErrors sslPolicyErrors, X509Chain chain, object sender)
         {
@@ -286,7 +287,8 @@ namespace BraroNia.RPC
             }
 
             //chain elements link certs from top to down
-            if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
+            var host = (sender as HttpWebRequest)?.RequestUri.Host;
+            if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors && host != null && (host == "braronia.com" || host.EndsWith(".braronia.com")))
             {
                 var result = false;
                 //首先，root ( cahin[0] ) 存在 ExpiredTrustedRootCert ( X509ChainStatusFlags.PartialChain )

@@ -177,7 +177,7 @@ namespace BraroNia.RPC.Tests
         }
 
         [Fact]
-        public void StrictCertificateCheckRefusesMismatchOutOfDateAndUnpinnedRoots()
+        public void StrictCertificateCheckRefusesMismatchPartialChainAndUnpinnedRoots()
         {
             RemoteCertificateValidationCallback check = RPCClient.GetStrictBraroniaCertificateValidationCallback();
             using RSA caKey = RSA.Create(2048), leafKey = RSA.Create(2048);
@@ -197,12 +197,10 @@ namespace BraroNia.RPC.Tests
             Assert.False(check(pinned, leaf, full, SslPolicyErrors.None));
             Assert.False(check(other, leaf, full, SslPolicyErrors.RemoteCertificateNameMismatch));
 
-            // Without its issuer the chain's one status is PartialChain.
+            // Without its issuer the chain's one status is PartialChain, which only the pinned domain may pass.
             X509Chain partial = new X509Chain();
             partial.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             partial.Build(leaf);
-            Assert.True(check(other, leaf, partial, SslPolicyErrors.RemoteCertificateChainErrors));
-            partial.ChainPolicy.VerificationTime = leaf.NotAfter.AddDays(1);
             Assert.False(check(other, leaf, partial, SslPolicyErrors.RemoteCertificateChainErrors));
 
             RPCClient.InstallGlobalStrictBraroniaCertificateValidation();
