@@ -51,12 +51,9 @@ namespace BraroNia.RPC
         public HttpRPCTransport(string url, System.Net.IWebProxy proxy)
         {
             serverURL = url;
-            System.Net.IWebProxy proxyToUse = null;
             // A proxy passed in takes precedence over RPCClient.GlobalProxy; with neither, the
             // handler keeps its default proxy settings.
-            if (proxy != null)
-                proxyToUse = proxy;
-            else if (RPCClient.GlobalProxy != null) proxyToUse = RPCClient.GlobalProxy;
+            System.Net.IWebProxy proxyToUse = proxy ?? RPCClient.GlobalProxy;
 
             if (proxyToUse != null)
                 handler.Proxy = proxyToUse;
@@ -77,7 +74,6 @@ namespace BraroNia.RPC
 
         private async Task<Stream> Call(string path, string contentType, Stream payload, int timeout)
         {
-            Stream result;
             // A timeout of zero or less means no deadline: the call runs with the default token
             // and cannot time out here.
             if (timeout > 0)
@@ -88,13 +84,11 @@ namespace BraroNia.RPC
                     if (stream == null)
                         throw new TimeoutException("RPC timeout");
 
-                    result = stream;
+                    return stream;
                 }
             }
             else
-                result = await realCall(path, contentType, payload);
-
-            return result;
+                return await realCall(path, contentType, payload);
         }
 
         private async Task<Stream> realCall(string path, string contentType, Stream payload,
@@ -123,9 +117,7 @@ namespace BraroNia.RPC
                         Debug.Assert(res != null);
                         if (!res.IsSuccessStatusCode)
                         {
-                            System.Net.HttpStatusCode httpCode = res.StatusCode;
-                            string data = await res.Content.ReadAsStringAsync();
-                            throw new RPCHttpRequestException(httpCode, data);
+                            throw new RPCHttpRequestException(res.StatusCode, await res.Content.ReadAsStringAsync());
                         }
 
                         // The body is copied into memory because the response is disposed when
