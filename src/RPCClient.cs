@@ -10,7 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Threading;
 using Newtonsoft.Json;
-using System.IO.Compression;
 
 namespace BraroNia.RPC
 {
@@ -216,18 +215,16 @@ namespace BraroNia.RPC
                 if (ipAndPort.Length > 2)
                     return false;
 
-                UInt16 port;
-                if (ipAndPort.Length == 2 && !UInt16.TryParse(ipAndPort[1], out port))
+                if (ipAndPort.Length == 2 && !UInt16.TryParse(ipAndPort[1], out _))
                     return false;
 
                 string[] splitValues = ipAndPort[0].Split('.');
                 if (splitValues.Length != 4)
                     return false;
 
-                byte tempForParsing;
                 foreach(string s in splitValues)
                 {
-                    if (!byte.TryParse(s, out tempForParsing))
+                    if (!byte.TryParse(s, out _))
                         return false;
                 }
                 return true;
@@ -299,10 +296,9 @@ namespace BraroNia.RPC
                     foreach (var certs in chain.ChainElements)
                     {
                         var cert = certs.Certificate;
-                        var certInDate = false;
                         // Both bounds are strict, so a certificate checked exactly at NotBefore or
                         // NotAfter counts as out of date.
-                        certInDate = cert.NotBefore < chain.ChainPolicy.VerificationTime && chain.ChainPolicy.VerificationTime < cert.NotAfter;
+                        var certInDate = cert.NotBefore < chain.ChainPolicy.VerificationTime && chain.ChainPolicy.VerificationTime < cert.NotAfter;
 
                         if (!certInDate)
                         {
