@@ -173,8 +173,8 @@ namespace BraroNia.RPC
                 try
                 {
                     // request server addr
-                    var client = System.Net.WebRequest.CreateHttp((this.resolveURL ?? DefaultResolveURL)  + "/addr?game=" + this.game);
-                    WebResponse response = await client.GetResponseAsync().ConfigureAwait(false);
+                    var request = System.Net.WebRequest.CreateHttp((this.resolveURL ?? DefaultResolveURL)  + "/addr?game=" + this.game);
+                    WebResponse response = await request.GetResponseAsync().ConfigureAwait(false);
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
                         string server = reader.ReadToEnd();
@@ -293,9 +293,9 @@ namespace BraroNia.RPC
                 if (chain.ChainStatus?.Length == 1 && chain.ChainStatus[0].Status == X509ChainStatusFlags.PartialChain && chain.ChainElements != null && chain.ChainElements.Count > 0)
                 {
                     result = true;
-                    foreach (var certs in chain.ChainElements)
+                    foreach (var element in chain.ChainElements)
                     {
-                        var cert = certs.Certificate;
+                        var cert = element.Certificate;
                         // Both bounds are strict, so a certificate checked exactly at NotBefore or
                         // NotAfter counts as out of date.
                         var certInDate = cert.NotBefore < chain.ChainPolicy.VerificationTime && chain.ChainPolicy.VerificationTime < cert.NotAfter;
